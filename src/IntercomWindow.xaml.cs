@@ -49,6 +49,7 @@ namespace LordaTec
         }
 
         private readonly ObservableCollection<UserCardVM> _users = new();
+        private readonly GlobalHotkey _pttHotkey;
 
         public IntercomWindow()
         {
@@ -59,12 +60,18 @@ namespace LordaTec
 
             Loaded += async (_, _) => await InitializeAsync();
 
+            // F9 keys the mic even while another program (the switcher software) has focus.
+            _pttHotkey = new GlobalHotkey(this, 0x78);
+            _pttHotkey.Pressed  += StartPtt;
+            _pttHotkey.Released += StopPtt;
+
             // Closing the window tears down all peers and keep-alive. Leave_Click does the same
             // before showing the login window.
             Closing += (_, _) =>
             {
                 AppState.Instance.WebRtc.CloseAll();
                 AppState.Instance.KeepAlive.Stop();
+                _pttHotkey.Dispose();
             };
 
             PreviewKeyDown += (_, e) =>
