@@ -28,15 +28,21 @@ public class AudioProgramaService
 
         // Peers are joined exactly as IntercomWindow joins them: offers to the members already in
         // the room, and answers to those who join later.
+        // These handlers run on the socket's threads, where an exception escaping an async lambda
+        // ends the process: a send racing StopAsync's disconnect must only be logged.
         sig.OnCurrentUsers += async users =>
         {
-            foreach (var (id, info) in users)
+            try
             {
-                rtc.CreatePeerConnection(id, info.Name, info.Role,
-                    (peerId, candidate) => sig.SendIceCandidate(peerId, candidate));
-                var offer = await rtc.CreateOfferAsync(id);
-                await sig.SendOffer(id, new { type = "offer", sdp = offer });
+                foreach (var (id, info) in users)
+                {
+                    rtc.CreatePeerConnection(id, info.Name, info.Role,
+                        (peerId, candidate) => sig.SendIceCandidate(peerId, candidate));
+                    var offer = await rtc.CreateOfferAsync(id);
+                    await sig.SendOffer(id, new { type = "offer", sdp = offer });
+                }
             }
+            catch (Exception ex) { Logger.Log("AudioPrograma", "ERROR ofertando: " + ex.Message); }
         };
         sig.OnUserJoined += (id, name, role) =>
             rtc.CreatePeerConnection(id, name, role,
@@ -44,8 +50,12 @@ public class AudioProgramaService
         sig.OnUserLeft += rtc.ClosePeer;
         sig.OnWebRtcOffer += async (id, offer) =>
         {
-            var answer = await rtc.HandleOfferAsync(id, offer);
-            await sig.SendAnswer(id, new { type = "answer", sdp = answer });
+            try
+            {
+                var answer = await rtc.HandleOfferAsync(id, offer);
+                await sig.SendAnswer(id, new { type = "answer", sdp = answer });
+            }
+            catch (Exception ex) { Logger.Log("AudioPrograma", "ERROR respondiendo: " + ex.Message); }
         };
         sig.OnWebRtcAnswer += rtc.HandleAnswer;
         sig.OnWebRtcIceCandidate += rtc.HandleIceCandidate;
@@ -55,7 +65,8 @@ public class AudioProgramaService
         sig.OnRoomJoined += async code =>
         {
             OnStatusChange?.Invoke($"🟢 Audio Programa en sala {code}");
-            await sig.SendTalkingTarget(roomCode, ["ALL"]);
+            try { await sig.SendTalkingTarget(roomCode, ["ALL"]); }
+            catch (Exception ex) { Logger.Log("AudioPrograma", "ERROR anunciando: " + ex.Message); }
         };
         sig.OnRoomError += msg => OnStatusChange?.Invoke("🔴 Audio Programa: " + msg);
 
@@ -87,7 +98,10 @@ public class AudioProgramaService
         _rtc = null;
         if (sig == null) return;
 
-        rtc?.CloseAll();
+        // Releasing the capture device can fail (a device gone, no winmm); the member must still
+        // leave the room.
+        try { rtc?.CloseAll(); }
+        catch (Exception ex) { Logger.Log("AudioPrograma", "ERROR liberando audio: " + ex.Message); }
         await Task.Run(sig.Disconnect).ConfigureAwait(false);
         Logger.Log("AudioPrograma", "Detenido");
     }
