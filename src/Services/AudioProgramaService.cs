@@ -28,16 +28,21 @@ public class AudioProgramaService
 
         // Peers are joined exactly as IntercomWindow joins them: offers to the members already in
         // the room, and answers to those who join later.
-        // These handlers run on the socket's threads, where an exception escaping an async lambda
-        // ends the process: a send racing StopAsync's disconnect must only be logged.
+        // These handlers and the peers' candidates run on the socket's and the peers' threads,
+        // where an exception escaping an async lambda ends the process: a send racing StopAsync's
+        // disconnect must only be logged.
+        async Task SendIceCandidate(string peerId, object candidate)
+        {
+            try { await sig.SendIceCandidate(peerId, candidate); }
+            catch (Exception ex) { Logger.Log("AudioPrograma", "ERROR enviando candidato: " + ex.Message); }
+        }
         sig.OnCurrentUsers += async users =>
         {
             try
             {
                 foreach (var (id, info) in users)
                 {
-                    rtc.CreatePeerConnection(id, info.Name, info.Role,
-                        (peerId, candidate) => sig.SendIceCandidate(peerId, candidate));
+                    rtc.CreatePeerConnection(id, info.Name, info.Role, SendIceCandidate);
                     var offer = await rtc.CreateOfferAsync(id);
                     await sig.SendOffer(id, new { type = "offer", sdp = offer });
                 }
@@ -45,8 +50,7 @@ public class AudioProgramaService
             catch (Exception ex) { Logger.Log("AudioPrograma", "ERROR ofertando: " + ex.Message); }
         };
         sig.OnUserJoined += (id, name, role) =>
-            rtc.CreatePeerConnection(id, name, role,
-                (peerId, candidate) => sig.SendIceCandidate(peerId, candidate));
+            rtc.CreatePeerConnection(id, name, role, SendIceCandidate);
         sig.OnUserLeft += rtc.ClosePeer;
         sig.OnWebRtcOffer += async (id, offer) =>
         {

@@ -129,7 +129,7 @@ public class RTCPeerConnection
         _ = Task.Run(() =>
         {
             var addresses = LocalAddresses();
-            for (int i = 0; i < addresses.Count; i++)
+            for (int i = 0; i < addresses.Count && !_closed; i++)
             {
                 onicecandidate?.Invoke(new RTCIceCandidate
                 {
@@ -138,7 +138,7 @@ public class RTCPeerConnection
                     sdpMLineIndex = 0,
                 });
             }
-            onicecandidate?.Invoke(null);
+            if (!_closed) onicecandidate?.Invoke(null);
         });
     }
 

@@ -86,7 +86,7 @@ internal sealed class Member : IAsyncDisposable
             foreach (var (id, info) in users)
             {
                 m.Seen.Enqueue($"current-user {id} {info.Name} {info.Role} [{string.Join(",", info.TalkingTargets ?? [])}]");
-                rtc.CreatePeerConnection(id, info.Name, info.Role, (peerId, candidate) => sig.SendIceCandidate(peerId, candidate));
+                rtc.CreatePeerConnection(id, info.Name, info.Role, (peerId, candidate) => Quietly(sig.SendIceCandidate(peerId, candidate)));
                 var offer = await rtc.CreateOfferAsync(id);
                 await Quietly(sig.SendOffer(id, new { type = "offer", sdp = offer }));
             }
@@ -94,7 +94,7 @@ internal sealed class Member : IAsyncDisposable
         sig.OnUserJoined += (id, name, role) =>
         {
             m.Seen.Enqueue($"user-joined {id} {name} {role}");
-            rtc.CreatePeerConnection(id, name, role, (peerId, candidate) => sig.SendIceCandidate(peerId, candidate));
+            rtc.CreatePeerConnection(id, name, role, (peerId, candidate) => Quietly(sig.SendIceCandidate(peerId, candidate)));
         };
         sig.OnUserLeft += id =>
         {
