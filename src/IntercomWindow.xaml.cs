@@ -284,10 +284,14 @@ namespace LordaTec
                 return;
             }
 
-            // A peer is heard when ALL is selected or its socket id is in the listen list.
-            // Otherwise it is muted.
-            bool shouldListen = AppState.Instance.ListeningSources.Contains("ALL")
-                             || AppState.Instance.ListeningSources.Contains(peerId);
+            // A peer is heard while its latest targets include ALL or this client, and when ALL
+            // is selected or its socket id is in the listen list. Otherwise it is muted, since
+            // every member's audio reaches every peer, addressed or not.
+            bool talksToMe = peer.LastTargets.Contains("ALL")
+                          || peer.LastTargets.Contains(AppState.Instance.MySocketId);
+            bool shouldListen = talksToMe
+                             && (AppState.Instance.ListeningSources.Contains("ALL")
+                                 || AppState.Instance.ListeningSources.Contains(peerId));
             rtc.SetRemoteMuted(peerId, !shouldListen);
         }
 
