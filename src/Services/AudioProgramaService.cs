@@ -26,9 +26,7 @@ public class AudioProgramaService
         _sig = sig;
         _rtc = rtc;
 
-        // Peers are joined exactly as IntercomWindow joins them: offers to the members already in
-        // the room, and answers to those who join later.
-        // These handlers and the peers' candidates run on the socket's and the peers' threads,
+        // The handlers below and the peers' candidates run on the socket's and the peers' threads,
         // where an exception escaping an async lambda ends the process: a send racing StopAsync's
         // disconnect must only be logged.
         async Task SendIceCandidate(string peerId, object candidate)
@@ -36,6 +34,9 @@ public class AudioProgramaService
             try { await sig.SendIceCandidate(peerId, candidate); }
             catch (Exception ex) { Logger.Log("AudioPrograma", "ERROR enviando candidato: " + ex.Message); }
         }
+
+        // Peers are joined exactly as IntercomWindow joins them: offers to the members already in
+        // the room, and answers to those who join later.
         sig.OnCurrentUsers += async users =>
         {
             try
