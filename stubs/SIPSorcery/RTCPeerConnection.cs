@@ -215,12 +215,13 @@ public class RTCPeerConnection
     private string BuildSdp()
     {
         var formats = _track?.Formats ?? [];
+        var address = LocalAddresses()[0];
         var lines = new List<string>
         {
             "v=0",
-            $"o=- {_sessionId} 1 IN IP4 {LocalAddresses()[0]}",
+            $"o=- {_sessionId} 1 IN IP4 {address}",
             "s=-",
-            $"c=IN IP4 {LocalAddresses()[0]}",
+            $"c=IN IP4 {address}",
             "t=0 0",
             $"m=audio {LocalPort} RTP/AVP {string.Join(" ", formats.Select(f => f.FormatID))}",
         };
