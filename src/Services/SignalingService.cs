@@ -75,6 +75,14 @@ public class SignalingService
         catch { return new JArray(); }
     }
 
+    /// <summary>
+    /// SocketIOClient runs an Action handler through Task.Run, so events that arrive close
+    /// together would be raised in any order; a handler returning a Task is called in arrival
+    /// order, so a tally state, a talking target or a candidate is never overtaken by an older one.
+    /// </summary>
+    private void OnInOrder(string eventName, Action<SocketIOResponse> handler) =>
+        _socket!.On(eventName, response => { handler(response); return Task.CompletedTask; });
+
     public async Task ConnectAsync(string serverUrl)
     {
         // A second ConnectAsync closes the old socket first, so its handlers stop raising events
@@ -114,7 +122,7 @@ public class SignalingService
         _socket.OnDisconnected += (_, reason) => LordaTec.Helpers.Logger.Log("Signal", "Desconectado: " + reason);
         _socket.OnError += (_, ex) => LordaTec.Helpers.Logger.Log("Signal", "Error: " + ex);
 
-        _socket.On("room-created", response =>
+        OnInOrder("room-created", response =>
         {
             try
             {
@@ -126,7 +134,7 @@ public class SignalingService
             catch (Exception ex) { LordaTec.Helpers.Logger.Log("Signal", "ERROR room-created: " + ex.Message); }
         });
 
-        _socket.On("room-joined", response =>
+        OnInOrder("room-joined", response =>
         {
             try
             {
@@ -138,7 +146,7 @@ public class SignalingService
             catch (Exception ex) { LordaTec.Helpers.Logger.Log("Signal", "ERROR room-joined: " + ex.Message); }
         });
 
-        _socket.On("room-error", response =>
+        OnInOrder("room-error", response =>
         {
             try
             {
@@ -150,7 +158,7 @@ public class SignalingService
             catch (Exception ex) { LordaTec.Helpers.Logger.Log("Signal", "ERROR room-error: " + ex.Message); }
         });
 
-        _socket.On("current-users", response =>
+        OnInOrder("current-users", response =>
         {
             try
             {
@@ -183,7 +191,7 @@ public class SignalingService
             catch (Exception ex) { LordaTec.Helpers.Logger.Log("Signal", "ERROR parseando current-users: " + ex.Message); }
         });
 
-        _socket.On("user-joined", response =>
+        OnInOrder("user-joined", response =>
         {
             try
             {
@@ -197,7 +205,7 @@ public class SignalingService
             catch (Exception ex) { LordaTec.Helpers.Logger.Log("Signal", "ERROR user-joined: " + ex.Message); }
         });
 
-        _socket.On("user-left", response =>
+        OnInOrder("user-left", response =>
         {
             try
             {
@@ -209,7 +217,7 @@ public class SignalingService
             catch (Exception ex) { LordaTec.Helpers.Logger.Log("Signal", "ERROR user-left: " + ex.Message); }
         });
 
-        _socket.On("webrtc-offer", response =>
+        OnInOrder("webrtc-offer", response =>
         {
             try
             {
@@ -224,7 +232,7 @@ public class SignalingService
             catch (Exception ex) { LordaTec.Helpers.Logger.Log("Signal", "ERROR webrtc-offer: " + ex.Message); }
         });
 
-        _socket.On("webrtc-answer", response =>
+        OnInOrder("webrtc-answer", response =>
         {
             try
             {
@@ -238,7 +246,7 @@ public class SignalingService
             catch (Exception ex) { LordaTec.Helpers.Logger.Log("Signal", "ERROR webrtc-answer: " + ex.Message); }
         });
 
-        _socket.On("webrtc-ice-candidate", response =>
+        OnInOrder("webrtc-ice-candidate", response =>
         {
             try
             {
@@ -251,7 +259,7 @@ public class SignalingService
             catch (Exception ex) { LordaTec.Helpers.Logger.Log("Signal", "ERROR webrtc-ice-candidate: " + ex.Message); }
         });
 
-        _socket.On("user-talking-target", response =>
+        OnInOrder("user-talking-target", response =>
         {
             try
             {
@@ -264,7 +272,7 @@ public class SignalingService
             catch (Exception ex) { LordaTec.Helpers.Logger.Log("Signal", "ERROR user-talking-target: " + ex.Message); }
         });
 
-        _socket.On("tally-sync-status", response =>
+        OnInOrder("tally-sync-status", response =>
         {
             try
             {
@@ -276,7 +284,7 @@ public class SignalingService
             catch { }
         });
 
-        _socket.On("tally-state", response =>
+        OnInOrder("tally-state", response =>
         {
             try
             {
@@ -288,7 +296,7 @@ public class SignalingService
             catch { }
         });
 
-        _socket.On("tally-update", response =>
+        OnInOrder("tally-update", response =>
         {
             try
             {

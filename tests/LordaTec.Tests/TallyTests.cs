@@ -83,6 +83,20 @@ public class VmixTallyTests : TallyTestBase
     }
 }
 
+public class TallyRelayTests : TallyTestBase
+{
+    [Fact]
+    public async Task LocalTallyBurst_ReachesTheCameraInTheOrderSent()
+    {
+        var sent = Enumerable.Range(1, 50).Select(i => $"tally [Cámara {i}] []").ToList();
+        for (int i = 1; i <= 50; i++)
+            await Director.Sig.EmitLocalTallyState("SALA01", [$"Cámara {i}"], []);
+
+        await Eventually.True(() => Camera.Seen.Count(s => s.StartsWith("tally")) == 50, "no llegaron los 50 estados");
+        Assert.Equal(sent, Camera.Seen.Where(s => s.StartsWith("tally")).ToList());
+    }
+}
+
 [Collection("ATEM")]
 public class AtemTallyTests : TallyTestBase
 {
