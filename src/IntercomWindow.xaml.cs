@@ -112,7 +112,9 @@ namespace LordaTec
             RefreshDeviceLists();
 
             // Refrescar dropdowns cuando un dispositivo se conecte/desconecte
-            state.Audio.OnDevicesChanged += () => Dispatcher.Invoke(RefreshDeviceLists);
+            Action onDevicesChanged = () => Dispatcher.Invoke(RefreshDeviceLists);
+            state.Audio.OnDevicesChanged += onDevicesChanged;
+            Closed += (_, _) => state.Audio.OnDevicesChanged -= onDevicesChanged;
 
             // Bind signaling events
             WireSignalingEvents();
@@ -136,7 +138,7 @@ namespace LordaTec
             var sig = AppState.Instance.Signaling;
             var rtc = AppState.Instance.WebRtc;
 
-            sig.OnCurrentUsers += async users =>
+            Action<System.Collections.Generic.Dictionary<string, UserInfo>> onCurrentUsers = async users =>
             {
                 // Users are handled one after another. Each offer is created and sent before the
                 // next user's card and peer are set up. The card is added on the UI thread before
@@ -172,7 +174,7 @@ namespace LordaTec
                 }
             };
 
-            sig.OnUserJoined += (id, name, role) =>
+            Action<string, string, string> onUserJoined = (id, name, role) =>
             {
                 // Dispatcher.Invoke es SÍNCRONO e idempotente: AddRemoteUser ya
                 // ejecutó en este punto antes de que CreatePeerConnection
@@ -183,7 +185,7 @@ namespace LordaTec
                     (peerId, candidate) => sig.SendIceCandidate(peerId, candidate));
             };
 
-            sig.OnUserLeft += id =>
+            Action<string> onUserLeft = id =>
             {
                 Dispatcher.Invoke(() =>
                 {
@@ -197,17 +199,14 @@ namespace LordaTec
                 rtc.ClosePeer(id);
             };
 
-            sig.OnWebRtcOffer += async (id, offer) =>
+            Action<string, JObject> onOffer = async (id, offer) =>
             {
                 var answer = await rtc.HandleOfferAsync(id, offer);
                 await sig.SendAnswer(id, new { type = "answer", sdp = answer });
             };
 
-            sig.OnWebRtcAnswer += (id, answer) => rtc.HandleAnswer(id, answer);
-            sig.OnWebRtcIceCandidate += (id, candidate) => rtc.HandleIceCandidate(id, candidate);
-
             // ── Tally Light ──
-            sig.OnTallyState += (activeRoles, previewRoles) =>
+            Action<System.Collections.Generic.List<string>, System.Collections.Generic.List<string>> onTallyState = (activeRoles, previewRoles) =>
             {
                 Dispatcher.Invoke(() =>
                 {
@@ -229,7 +228,7 @@ namespace LordaTec
             };
 
             // ── Talking target ──
-            sig.OnUserTalkingTarget += (senderId, action, targets) =>
+            Action<string, string, System.Collections.Generic.List<string>> onTalkingTarget = (senderId, action, targets) =>
             {
                 Dispatcher.Invoke(() =>
                 {
@@ -249,6 +248,29 @@ namespace LordaTec
 
                     EvaluatePeerMute(senderId);
                 });
+            };
+
+            sig.OnCurrentUsers += onCurrentUsers;
+            sig.OnUserJoined += onUserJoined;
+            sig.OnUserLeft += onUserLeft;
+            sig.OnWebRtcOffer += onOffer;
+            sig.OnWebRtcAnswer += rtc.HandleAnswer;
+            sig.OnWebRtcIceCandidate += rtc.HandleIceCandidate;
+            sig.OnTallyState += onTallyState;
+            sig.OnUserTalkingTarget += onTalkingTarget;
+            // The services outlive this window; after Salir and a new join, a closed window's
+            // handlers would otherwise build a second peer for every member.
+            Closed += (_, _) =>
+            {
+                sig.OnCurrentUsers -= onCurrentUsers;
+                sig.OnUserJoined -= onUserJoined;
+                sig.OnUserLeft -= onUserLeft;
+                sig.OnWebRtcOffer -= onOffer;
+                sig.OnWebRtcAnswer -= rtc.HandleAnswer;
+                sig.OnWebRtcIceCandidate -= rtc.HandleIceCandidate;
+                sig.OnTallyState -= onTallyState;
+                sig.OnUserTalkingTarget -= onTalkingTarget;
+                AppState.Instance.AudioPrograma.OnStatusChange -= AudioProgramaStatusHandler;
             };
         }
 
@@ -627,7 +649,11 @@ namespace LordaTec
             // Peers are closed before reconnecting. Joining the room again brings fresh
             // current-users and offers, which rebuild every peer.
             AppState.Instance.WebRtc.CloseAll();
+            // CloseAll also stops capture and playback, so they start again on the chosen devices.
+            await AppState.Instance.WebRtc.InitializeAudioAsync(AppState.Instance.CurrentMicId, AppState.Instance.CurrentSpeakerId);
             await AppState.Instance.Signaling.Reconnect();
+            // The server gives the new connection a new id, which talk addressed to this member uses.
+            AppState.Instance.MySocketId = AppState.Instance.Signaling.SocketId;
             await AppState.Instance.Signaling.JoinRoom(
                 AppState.Instance.MyName, AppState.Instance.MyRole, AppState.Instance.MyRoomCode);
         }

@@ -45,14 +45,26 @@ public partial class LoginWindow : Window
 
         // Signaling events may arrive off the UI thread, so every handler marshals through
         // Dispatcher before touching controls.
-        sig.OnRoomCreated += code => Dispatcher.Invoke(() => OnRoomEntered(code));
-        sig.OnRoomJoined  += code => Dispatcher.Invoke(() => OnRoomEntered(code));
-        sig.OnRoomError   += msg => Dispatcher.Invoke(() =>
+        Action<string> onEntered = code => Dispatcher.Invoke(() => OnRoomEntered(code));
+        Action<string> onError = msg => Dispatcher.Invoke(() =>
         {
             CancelTimeout();
             ShowError(msg);
             CreateRoomBtn.IsEnabled = JoinRoomBtn.IsEnabled = true;
+            CreateRoomBtn.Content = "Crear Nueva Sala";
+            JoinRoomBtn.Content = "Entrar a Sala";
         });
+        sig.OnRoomCreated += onEntered;
+        sig.OnRoomJoined  += onEntered;
+        sig.OnRoomError   += onError;
+        // The service outlives this window, so a closed login window must not open another
+        // intercom window when the next room is joined.
+        Closed += (_, _) =>
+        {
+            sig.OnRoomCreated -= onEntered;
+            sig.OnRoomJoined  -= onEntered;
+            sig.OnRoomError   -= onError;
+        };
     }
 
     private void RoleSelect_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
