@@ -195,8 +195,8 @@ function pollAtem(roomCode, ip, mapping) {
   udp.on('error', (err) => report.error(err.message));
 
   hello();
-  const retry = setTimeout(() => { if (!answered) report.error('el switcher no responde'); }, 3000);
-  return { stop() { clearTimeout(retry); udp.close(); } };
+  const noAnswer = setTimeout(() => { if (!answered) report.error('el switcher no responde'); }, 3000);
+  return { stop() { clearTimeout(noAnswer); udp.close(); } };
 }
 
 server.listen(port, '127.0.0.1', () => {
