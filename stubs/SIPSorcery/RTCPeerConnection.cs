@@ -100,6 +100,8 @@ public class RTCPeerConnection
     private uint _timestamp = (uint)Random.Shared.Next();
     private bool _connected;
     private volatile bool _closed;
+    // Kept from the start, since close() leaves the socket without an endpoint to read it from.
+    private readonly int _localPort;
 
     public event Action<RTCIceCandidate?>? onicecandidate;
     public event Action<RTCPeerConnectionState>? onconnectionstatechange;
@@ -108,10 +110,9 @@ public class RTCPeerConnection
 
     public RTCPeerConnection(RTCConfiguration configuration)
     {
+        _localPort = ((IPEndPoint)_udp.Client.LocalEndPoint!).Port;
         _ = Task.Run(ReceiveLoopAsync);
     }
-
-    private int LocalPort => ((IPEndPoint)_udp.Client.LocalEndPoint!).Port;
 
     public void addTrack(MediaStreamTrack track) => _track = track;
 
@@ -133,7 +134,7 @@ public class RTCPeerConnection
             {
                 onicecandidate?.Invoke(new RTCIceCandidate
                 {
-                    candidate = $"candidate:{i + 1} 1 udp {2130706431 - i} {addresses[i]} {LocalPort} typ host",
+                    candidate = $"candidate:{i + 1} 1 udp {2130706431 - i} {addresses[i]} {_localPort} typ host",
                     sdpMid = "0",
                     sdpMLineIndex = 0,
                 });
@@ -223,7 +224,7 @@ public class RTCPeerConnection
             "s=-",
             $"c=IN IP4 {address}",
             "t=0 0",
-            $"m=audio {LocalPort} RTP/AVP {string.Join(" ", formats.Select(f => f.FormatID))}",
+            $"m=audio {_localPort} RTP/AVP {string.Join(" ", formats.Select(f => f.FormatID))}",
         };
         lines.AddRange(formats.Select(f => $"a=rtpmap:{f.FormatID} {f.Codec}/{f.ClockRate}"));
         lines.Add("a=sendrecv");
