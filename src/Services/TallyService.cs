@@ -89,8 +89,8 @@ public class TallyService
                     // text is deduplicated.
                     await emitTallyState(roomCode, activeRoles, previewRoles);
                     var statusMsg = $"🟢 (Local) vMix {baseIp} — PGM: {activeInput?.ToString() ?? "-"} PVW: {previewInput?.ToString() ?? "-"}";
-                    // Status is sent on the first success and then only when program or preview
-                    // changes.
+                    // Status is sent on the first success, on the first success after an error
+                    // (whose red status it replaces), and then only when program or preview changes.
                     if (!firstSuccess && activeInput == lastActive && previewInput == lastPreview)
                         { /* skip */ }
                     else
@@ -109,6 +109,7 @@ public class TallyService
                     var errorMsg = $"🔴 (Local) Error contactando vMix: {ex.Message}";
                     OnStatusChange?.Invoke(errorMsg);
                     await emitStatus(roomCode, errorMsg);
+                    firstSuccess = true;
                     // After an error the loop waits 2 s before retrying instead of 100 ms.
                     try { await Task.Delay(2000, ct); } catch { break; }
                     continue;

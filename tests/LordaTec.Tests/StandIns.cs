@@ -36,11 +36,10 @@ internal sealed class StandIn : IDisposable
         return new StandIn("signaling-server.js", port, ["--port", port.ToString(), .. rooms.SelectMany(r => new[] { "--room", r })]);
     }
 
-    public static StandIn Vmix(params string[] args)
-    {
-        int port = FreePort();
-        return new StandIn("vmix.js", port, ["--port", port.ToString(), .. args]);
-    }
+    public static StandIn Vmix(params string[] args) => Vmix(FreePort(), args);
+
+    public static StandIn Vmix(int port, params string[] args) =>
+        new("vmix.js", port, ["--port", port.ToString(), .. args]);
 
     public static StandIn Atem() => new("atem.js", 9910, []);
 

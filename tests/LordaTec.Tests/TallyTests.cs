@@ -62,12 +62,22 @@ public class VmixTallyTests : TallyTestBase
     }
 
     [Fact]
-    public async Task LocalVmix_Unreachable_ReportsARedStatus()
+    public async Task LocalVmix_Unreachable_ReportsARedStatus_AndGreenAgainWhenItAnswers()
     {
-        StartLocal($"127.0.0.1:{StandIn.FreePort()}");
+        int port = StandIn.FreePort();
+        var green = $"status 🟢 (Local) vMix 127.0.0.1:{port} — PGM: 1 PVW: 2";
+        using (StandIn.Vmix(port))
+        {
+            StartLocal($"127.0.0.1:{port}");
+            await Camera.SeesAsync(green);
+        }
 
         await Eventually.True(() => Camera.Seen.Any(s => s.StartsWith("status 🔴 (Local) Error contactando vMix")),
             "sin estado 🔴: " + string.Join(" | ", Camera.Seen));
+        // Back with the same inputs as before the outage: the red status must not stay.
+        using var back = StandIn.Vmix(port);
+        await Eventually.True(() => Camera.Seen.Count(s => s == green) == 2,
+            "sin estado 🟢 tras volver vMix: " + string.Join(" | ", Camera.Seen));
     }
 
     [Fact]
