@@ -26,7 +26,9 @@ public class WebRtcService
         public List<string> LastTargets { get; set; } = [];
     }
 
-    private readonly Dictionary<string, PeerConnection> _peers = new();
+    // Peers are added and closed from the signaling thread while the capture thread sends to
+    // every peer and the RTP threads look peers up, so the map must allow that side by side.
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, PeerConnection> _peers = new();
     private readonly AudioEncoder _encoder = new();
 
     private WaveInEvent? _waveIn;
@@ -271,7 +273,7 @@ public class WebRtcService
         if (_peers.TryGetValue(peerId, out var peer))
         {
             peer.Pc.close();
-            _peers.Remove(peerId);
+            _peers.TryRemove(peerId, out _);
             _mixer?.Remove(peerId);
         }
     }
