@@ -23,6 +23,9 @@ public class SignalingService
     // suscribirse si hay uno pendiente.
     private Dictionary<string, UserInfo>? _bufferedCurrentUsers;
     private Action<Dictionary<string, UserInfo>>? _onCurrentUsers;
+    // A subscriber added on the UI thread while current-users arrives on the socket thread must
+    // get that roster once: either in the replay or in the call to all handlers.
+    private readonly object _currentUsersLock = new();
 
     public event Action? OnConnected;
     public event Action<int>? OnReconnected;
@@ -37,17 +40,22 @@ public class SignalingService
     {
         add
         {
-            _onCurrentUsers += value;
+            Dictionary<string, UserInfo>? buffered;
+            lock (_currentUsersLock)
+            {
+                _onCurrentUsers += value;
+                buffered = _bufferedCurrentUsers;
+            }
             // Si ya hay un buffered (load ya llegó antes de la suscripción), reproducirlo ahora.
-            if (_bufferedCurrentUsers != null && value != null)
+            if (buffered != null && value != null)
             {
                 // The replay goes only to the handler being added, not to every subscriber, so
                 // earlier subscribers are not called twice.
-                LordaTec.Helpers.Logger.Log("Signal", $"Replaying buffered current-users con {_bufferedCurrentUsers.Count} usuarios");
-                value(_bufferedCurrentUsers);
+                LordaTec.Helpers.Logger.Log("Signal", $"Replaying buffered current-users con {buffered.Count} usuarios");
+                value(buffered);
             }
         }
-        remove => _onCurrentUsers -= value;
+        remove { lock (_currentUsersLock) _onCurrentUsers -= value; }
     }
     public event Action<string, string, string>? OnUserJoined;
     public event Action<string>? OnUserLeft;
@@ -92,6 +100,8 @@ public class SignalingService
             await _socket.DisconnectAsync();
             _socket.Dispose();
         }
+        // The last connection's roster must not be replayed to a window of the next room.
+        lock (_currentUsersLock) _bufferedCurrentUsers = null;
 
         // Unlimited reconnect attempts, 1 s initial delay growing up to 30 s, each delay jittered
         // by ±50%; WebSocket only, no polling fallback.
@@ -183,10 +193,15 @@ public class SignalingService
                 }
                 LordaTec.Helpers.Logger.Log("Signal", $"current-users parseado: {users.Count} usuarios — IDs: {string.Join(",", users.Keys)}");
                 // Bufferear el valor (clave: los event-subscribers se suscriben DESPUÉS de connect)
-                _bufferedCurrentUsers = users;
+                Action<Dictionary<string, UserInfo>>? handlers;
+                lock (_currentUsersLock)
+                {
+                    _bufferedCurrentUsers = users;
+                    handlers = _onCurrentUsers;
+                }
                 // The buffer is stored before invoking, so a handler that subscribes again inside
                 // this call also sees the new value.
-                _onCurrentUsers?.Invoke(users);
+                handlers?.Invoke(users);
             }
             catch (Exception ex) { LordaTec.Helpers.Logger.Log("Signal", "ERROR parseando current-users: " + ex.Message); }
         });
@@ -281,7 +296,7 @@ public class SignalingService
                 LordaTec.Helpers.Logger.Log("Tally", $"sync-status: {msg}");
                 OnTallySyncStatus?.Invoke(msg);
             }
-            catch { }
+            catch (Exception ex) { LordaTec.Helpers.Logger.Log("Signal", "ERROR tally-sync-status: " + ex.Message); }
         });
 
         OnInOrder("tally-state", response =>
@@ -293,7 +308,7 @@ public class SignalingService
                 var preview = args[1]?.ToObject<List<string>>() ?? new List<string>();
                 OnTallyState?.Invoke(active, preview);
             }
-            catch { }
+            catch (Exception ex) { LordaTec.Helpers.Logger.Log("Signal", "ERROR tally-state: " + ex.Message); }
         });
 
         OnInOrder("tally-update", response =>
@@ -309,7 +324,7 @@ public class SignalingService
                     OnTallyUpdate?.Invoke(active, preview);
                 }
             }
-            catch { }
+            catch (Exception ex) { LordaTec.Helpers.Logger.Log("Signal", "ERROR tally-update: " + ex.Message); }
         });
 
         // Returns once the first connection attempt finishes; later drops are handled by the
