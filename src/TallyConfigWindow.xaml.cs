@@ -214,8 +214,8 @@ public partial class TallyConfigWindow : Window
             // Local mode stops the server-side sync first so the server and this PC do not both
             // publish tally for the room.
             await sig.StopTallySync(roomCode);
-            // Each Save in local mode adds another subscription; Closed removes only one, so
-            // repeated saves can leave duplicate status updates.
+            // Removed first so that repeated saves keep one subscription, the one Closed removes.
+            tally.OnStatusChange -= OnLocalStatus;
             tally.OnStatusChange += OnLocalStatus;
 
             if (source == "atem")
