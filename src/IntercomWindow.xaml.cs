@@ -121,6 +121,12 @@ namespace LordaTec
 
             AddTargetButton("ALL", "A TODOS", active: true);
             AddListenButton("ALL", "A TODOS", active: true);
+            // AppState outlives the window: after Salir and a new join, the last room's talk and
+            // listen choices and open mic would otherwise stay in force behind these fresh controls.
+            state.TalkingTargets   = ActiveIdsIn(TalkButtons);
+            state.ListeningSources = ActiveIdsIn(ListenButtons);
+            state.IsOpenMic = false;
+            state.WebRtc.SetLocalMuted(true);
             // Self-card en la grilla para marcar qué micro te representa
             _users.Insert(0, new UserCardVM
             {
@@ -584,7 +590,7 @@ namespace LordaTec
 
             // Removing the last active specific button would leave the selector empty, so ALL is
             // switched back on to keep the at-least-one rule. AppState's target and listen lists
-            // are not rebuilt here.
+            // are rebuilt from the buttons below, so neither keeps only the member who left.
             var anyOtherActive = TalkButtons.Children.OfType<Button>()
                 .Any(b => b.Style == GoldStyle && (string)b.Tag != "ALL");
             if (!anyOtherActive)
@@ -604,6 +610,11 @@ namespace LordaTec
                 if (allListenBtn != null) allListenBtn.Style = GoldStyle;
             }
 
+            AppState.Instance.TalkingTargets = ActiveIdsIn(TalkButtons);
+            AppState.Instance.ListeningSources = ActiveIdsIn(ListenButtons);
+            // As in TalkBtn_Click, the rebuilt target list goes out at once while talking.
+            if (AppState.Instance.IsPttActive || AppState.Instance.IsOpenMic)
+                _ = UpdateMuteAndNotify();
             ReEvaluateAllPeers();
         }
 
@@ -656,11 +667,16 @@ namespace LordaTec
             AppState.Instance.MySocketId = AppState.Instance.Signaling.SocketId;
             await AppState.Instance.Signaling.JoinRoom(
                 AppState.Instance.MyName, AppState.Instance.MyRole, AppState.Instance.MyRoomCode);
+            // The server takes a joining member as silent, so an open mic would go unheard.
+            if (AppState.Instance.IsPttActive || AppState.Instance.IsOpenMic)
+                await UpdateMuteAndNotify();
         }
 
         private async void Leave_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             AppState.Instance.WebRtc.CloseAll();
+            // Program audio is a member of its own; without this it stays in the room after Salir.
+            await AppState.Instance.AudioPrograma.StopAsync();
             await AppState.Instance.Signaling.Disconnect();
             AppState.Instance.KeepAlive.Stop();
             var login = new LoginWindow();
