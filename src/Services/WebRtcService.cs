@@ -14,7 +14,7 @@ namespace LordaTec.Services;
 /// </summary>
 public class WebRtcService
 {
-    private static readonly WaveFormat AudioFormat = new(8000, 16, 1);
+    private static readonly WaveFormat PcmFormat = new(8000, 16, 1);
 
     public class PeerConnection
     {
@@ -58,7 +58,7 @@ public class WebRtcService
             _waveIn = new WaveInEvent
             {
                 DeviceNumber = waveInIndex,
-                WaveFormat = AudioFormat,
+                WaveFormat = PcmFormat,
                 BufferMilliseconds = 20,
             };
             _waveIn.DataAvailable += OnMicData;
@@ -66,7 +66,7 @@ public class WebRtcService
 
             // The mixer is recreated here, so peers that already exist must be registered again or
             // their audio has nowhere to go.
-            _mixer = new PerPeerMixer(AudioFormat);
+            _mixer = new PerPeerMixer(PcmFormat);
             foreach (var peerId in _peers.Keys)
                 _mixer.GetOrCreate(peerId);
 
