@@ -63,8 +63,8 @@ public class TallyService
                     // Log una sola vez con muestra suficiente para ver estructura XML.
                     if (!loggedSample)
                     {
-                        string preview = xml.Length > 800 ? xml.Substring(0, 800) : xml;
-                        Logger.Log("Tally", $"Respuesta vMix ({xml.Length} chars). Primeros 800:\n{preview}");
+                        string sample = xml.Length > 800 ? xml.Substring(0, 800) : xml;
+                        Logger.Log("Tally", $"Respuesta vMix ({xml.Length} chars). Primeros 800:\n{sample}");
                         loggedSample = true;
                     }
 
@@ -143,9 +143,9 @@ public class TallyService
         };
         _atem.OnError += msg =>
         {
-            var e = "🔴 (Local) ATEM: " + msg;
-            OnStatusChange?.Invoke(e);
-            _ = emitStatus(roomCode, e);
+            var errorMsg = "🔴 (Local) ATEM: " + msg;
+            OnStatusChange?.Invoke(errorMsg);
+            _ = emitStatus(roomCode, errorMsg);
         };
         _atem.OnTallyChanged += (prog, prev) =>
         {
@@ -159,9 +159,9 @@ public class TallyService
                 if (cam == prev) preview.Add(role);
             }
             _ = emitTallyState(roomCode, active, preview);
-            var ok = $"🟢 (Local) ATEM {pureIp} — PGM: {prog} PVW: {prev}";
-            OnStatusChange?.Invoke(ok);
-            _ = emitStatus(roomCode, ok);
+            var statusMsg = $"🟢 (Local) ATEM {pureIp} — PGM: {prog} PVW: {prev}";
+            OnStatusChange?.Invoke(statusMsg);
+            _ = emitStatus(roomCode, statusMsg);
         };
 
         Logger.Log("Tally", $"Modo local ATEM iniciado, IP={pureIp}, mapeo={mapping.Count} cámaras");
