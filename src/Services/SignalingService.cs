@@ -173,8 +173,7 @@ public class SignalingService
             try
             {
                 var args = ParseArgs(response);
-                var first = args[0];
-                var obj = first as JObject;
+                var obj = args[0] as JObject;
                 // A non-object payload is ignored and the buffered list stays as it was.
                 if (obj == null)
                 {

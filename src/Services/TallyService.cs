@@ -72,8 +72,8 @@ public class TallyService
                     var previewMatch = Regex.Match(xml, @"<preview>(\d+)</preview>", RegexOptions.IgnoreCase);
                     // A missing tag gives null, which matches no camera, so no role lights for
                     // that bus.
-                    int? activeInput = activeMatch.Success ? int.Parse(activeMatch.Groups[1].Value) : (int?)null;
-                    int? previewInput = previewMatch.Success ? int.Parse(previewMatch.Groups[1].Value) : (int?)null;
+                    int? activeInput = activeMatch.Success ? int.Parse(activeMatch.Groups[1].Value) : null;
+                    int? previewInput = previewMatch.Success ? int.Parse(previewMatch.Groups[1].Value) : null;
 
                     var activeRoles = new List<string>();
                     var previewRoles = new List<string>();
@@ -151,10 +151,8 @@ public class TallyService
         {
             var active = new List<string>();
             var preview = new List<string>();
-            foreach (var kv in _mapping)
+            foreach (var (role, cam) in _mapping)
             {
-                var role = kv.Key;
-                int cam = kv.Value;
                 if (cam == prog) active.Add(role);
                 if (cam == prev) preview.Add(role);
             }
