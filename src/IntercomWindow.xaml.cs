@@ -160,7 +160,7 @@ namespace LordaTec
                     await sig.SendOffer(id, new { type = "offer", sdp = offer });
 
                     // Aplicar estado de talking si este usuario ya estaba hablando
-                    // cuando nos conectamos (current_talking_targets).
+                    // cuando nos conectamos (talkingTargets de current-users).
                     if (info.TalkingTargets is { Count: > 0 })
                     {
                         var peer = rtc.GetAllPeers().FirstOrDefault(p => p.PeerId == id);
@@ -172,8 +172,8 @@ namespace LordaTec
                         {
                             bool lit = info.TalkingTargets.Contains("ALL")
                                     || info.TalkingTargets.Contains(AppState.Instance.MySocketId);
-                            var card0 = _users.FirstOrDefault(u => u.Id == id);
-                            if (card0 != null) card0.Talking = lit;
+                            var card = _users.FirstOrDefault(u => u.Id == id);
+                            if (card != null) card.Talking = lit;
                             EvaluatePeerMute(id);
                         });
                     }
@@ -234,7 +234,7 @@ namespace LordaTec
             };
 
             // ── Talking target ──
-            Action<string, string, System.Collections.Generic.List<string>> onTalkingTarget = (senderId, action, targets) =>
+            Action<string, string, System.Collections.Generic.List<string>> onTalkingTarget = (senderId, senderName, targets) =>
             {
                 Dispatcher.Invoke(() =>
                 {
@@ -444,8 +444,8 @@ namespace LordaTec
             bool talking = AppState.Instance.IsOpenMic || AppState.Instance.IsPttActive;
             AppState.Instance.WebRtc.SetLocalMuted(!talking);
 
-            var universalCard = _users.FirstOrDefault(u => u.IsMe);
-            if (universalCard != null) universalCard.Talking = talking;
+            var myCard = _users.FirstOrDefault(u => u.IsMe);
+            if (myCard != null) myCard.Talking = talking;
 
             var targets = talking ? AppState.Instance.TalkingTargets : new System.Collections.Generic.List<string>();
             await AppState.Instance.Signaling.SendTalkingTarget(
@@ -585,8 +585,8 @@ namespace LordaTec
 
         private void RemoveTargetButton(string id)
         {
-            var btn = TalkButtons.Children.OfType<Button>().FirstOrDefault(b => (string)b.Tag == id);
-            if (btn != null) TalkButtons.Children.Remove(btn);
+            var talkBtn = TalkButtons.Children.OfType<Button>().FirstOrDefault(b => (string)b.Tag == id);
+            if (talkBtn != null) TalkButtons.Children.Remove(talkBtn);
 
             // Removing the last active specific button would leave the selector empty, so ALL is
             // switched back on to keep the at-least-one rule. AppState's target and listen lists
@@ -599,8 +599,8 @@ namespace LordaTec
                 if (allTalkBtn != null) allTalkBtn.Style = GoldStyle;
             }
 
-            var lbtn = ListenButtons.Children.OfType<Button>().FirstOrDefault(b => (string)b.Tag == id);
-            if (lbtn != null) ListenButtons.Children.Remove(lbtn);
+            var listenBtn = ListenButtons.Children.OfType<Button>().FirstOrDefault(b => (string)b.Tag == id);
+            if (listenBtn != null) ListenButtons.Children.Remove(listenBtn);
 
             var anyOtherListenActive = ListenButtons.Children.OfType<Button>()
                 .Any(b => b.Style == GoldStyle && (string)b.Tag != "ALL");
