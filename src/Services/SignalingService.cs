@@ -19,7 +19,7 @@ public class SignalingService
 {
     private SocketIOClient.SocketIO? _socket;
     // Buffer: current-users puede llegar en el mismo tick que `connect`, antes de que
-    // CallWindow subscriba a OnCurrentUsers. Guardamos el último valor y reproducimos al
+    // IntercomWindow subscriba a OnCurrentUsers. Guardamos el último valor y reproducimos al
     // suscribirse si hay uno pendiente.
     private Dictionary<string, UserInfo>? _bufferedCurrentUsers;
     private Action<Dictionary<string, UserInfo>>? _onCurrentUsers;
