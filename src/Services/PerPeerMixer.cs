@@ -66,7 +66,7 @@ internal class PerPeerMixer : IWaveProvider
     {
         int sampleCount = count / 2; // 16-bit samples
         int[] acc = new int[sampleCount];
-        byte[] tmp = new byte[count];
+        byte[] sourceBytes = new byte[count];
 
         lock (_lock)
         {
@@ -74,12 +74,12 @@ internal class PerPeerMixer : IWaveProvider
             {
                 // Cleared first so a source that returns fewer bytes than asked contributes
                 // silence, not the previous peer's samples.
-                Array.Clear(tmp, 0, count);
-                source.Read(tmp, 0, count);
+                Array.Clear(sourceBytes, 0, count);
+                source.Read(sourceBytes, 0, count);
 
                 for (int i = 0; i < sampleCount; i++)
                 {
-                    short sample = (short)(tmp[i * 2] | (tmp[i * 2 + 1] << 8));
+                    short sample = (short)(sourceBytes[i * 2] | (sourceBytes[i * 2 + 1] << 8));
                     // Summed in int so several loud peers don't wrap; two peers at 20000 give
                     // 40000 here, clamped to 32767 below.
                     acc[i] += sample;
